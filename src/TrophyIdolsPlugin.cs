@@ -85,19 +85,19 @@ namespace TrophyIdols
 
             foreach (var t in Tiers)
             {
-                string s = "Tier" + t.Index + " " + t.Material;
+                string section = "Tier" + t.Index + " " + t.Material;
                 _built.Add(new Built
                 {
                     Tier = t,
-                    Station = Bind(s, "CraftingStation", t.Station,
+                    Station = Bind(section, "CraftingStation", t.Station,
                         "Which crafting station you need to stand at. Use the station's prefab name: forge, blackforge, " +
                         "piece_workbench, piece_artisanstation, ... If the name is wrong, or it is the Forge of Potential " +
                         "(which can only refine, not craft), this tier's recipes are switched off and a warning is written " +
                         "to the BepInEx log."),
-                    Level = Bind(s, "MinStationLevel", t.StationLevel,
+                    Level = Bind(section, "MinStationLevel", t.StationLevel,
                         "How upgraded that station must be before the recipe shows up. 1 means a brand new station. Allowed: 1 to 10.",
                         new AcceptableValueRange<int>(1, 10)),
-                    Trophies = Bind(s, "Trophies", t.Trophies,
+                    Trophies = Bind(section, "Trophies", t.Trophies,
                         "Which trophies can be turned into an idol of this tier. Prefab names, separated by commas. " +
                         "Any ONE of them is enough. Unknown names are skipped and logged. If nothing valid is left, " +
                         "this tier's recipes are switched off."),
